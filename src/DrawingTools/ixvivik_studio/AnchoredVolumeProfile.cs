@@ -426,16 +426,14 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 			PeakLineStyle.RenderTarget	= RenderTarget;
 			AnchorLineStroke.RenderTarget	= RenderTarget;
 			
-			// Get AnchorLineStroke opacity when selected
-			if (_anchorLineOpacity == 0)
-			{
-				_anchorLineOpacity				= AnchorLineStroke.Opacity;
-			}
+			// The user's AnchorLineStroke opacity, restored right after the line is drawn
+			_anchorLineOpacity				= AnchorLineStroke.Opacity;
 			// Dim the opacity for these hints for better aesthethics
 			AnchorLineStroke.Opacity			= IsSelected == false ? 10 : _anchorLineOpacity;
 			
 			// Helper lines: draw line from StartAnchor to EndAnchor
 			RenderTarget.DrawLine(dp.ToVector2(), ep.ToVector2(), IsInHitTest ? chartControl.SelectionBrush : AnchorLineStroke.BrushDX, AnchorLineStroke.Width, AnchorLineStroke.StrokeStyle);
+			AnchorLineStroke.Opacity			= _anchorLineOpacity;
 			
 			// Display hint text if Session Volume Profile indicator is NOT found
 			if (_avp == null)
@@ -447,6 +445,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				{
 					RenderTarget.DrawText("Add 'Session Volume Profile' indicator to this chart", textFormat, new SharpDX.RectangleF((float) hintPoint.X + 5, (float) hintPoint.Y + 5, 400, 20), hintBrush);
 				}
+				RenderTarget.AntialiasMode	= oldAntialiasMode;
 				return;
 			}
 			
@@ -455,6 +454,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 			bool editingAnchors		= Anchors.Any(a => a.IsEditing);
 			if (editingAnchors)
 			{
+				RenderTarget.AntialiasMode	= oldAntialiasMode;
 				return;
 			}
 
@@ -463,8 +463,9 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				float				yLoc			= 0;
 
 				// Rows are drawn downward from MaxPrice. Each row's height is the pixel distance
-				// of one row size at that price.
-				for (double price = _anchoredProfile.MaxPrice; price >= _anchoredProfile.MinPrice; price -= _profileTickSize)
+				// of one row size at that price. Each step is rounded to the tick, so the row
+				// prices match the keys when the row size is not exact in binary.
+				for (double price = _anchoredProfile.MaxPrice; price >= _anchoredProfile.MinPrice; price = _instrument.MasterInstrument.RoundToTickSize(price - _profileTickSize))
 				{
 					float	y2p		= chartScale.GetYByValue(price)
 							,y2		= chartScale.GetYByValue(price + _profileTickSize)
@@ -607,17 +608,21 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 					result = new Dictionary<int, Dictionary<double, double>>();
 					
 					// Each per-bar dictionary is copied, so later summing does not depend on the
-					// indicator changing its data during enumeration.
-					foreach (object key in ((IDictionary)bvd).Keys)
+					// indicator changing its data during enumeration. The indicator adds to it under
+					// a lock on the same dictionary, so the copy is taken under that lock.
+					lock (bvd)
 					{
-						object value = ((IDictionary)bvd)[key];
-						if (value == null)
-							continue;
+						foreach (object key in ((IDictionary)bvd).Keys)
+						{
+							object value = ((IDictionary)bvd)[key];
+							if (value == null)
+								continue;
 						
-						Dictionary<double, double> priceData = (Dictionary<double, double>)_fieldPriceData.GetValue(value);
+							Dictionary<double, double> priceData = (Dictionary<double, double>)_fieldPriceData.GetValue(value);
 
-						if (priceData != null)
-							result[(int)key] = new Dictionary<double, double>(priceData);
+							if (priceData != null)
+								result[(int)key] = new Dictionary<double, double>(priceData);
+						}
 					}
 				}
 				
@@ -678,10 +683,10 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 			}
 
 			// Calculate High Volume Nodes (HVN)
-			_anchoredProfile.GetPeaks(_profileTickSize, PeakStrength);
+			_anchoredProfile.GetPeaks(_profileTickSize, PeakStrength, _instrument.MasterInstrument);
 			
 			// Calculate Value Area [High, Low]
-			_anchoredProfile.SetValueArea(_profileTickSize, ValueAreaRangePct);
+			_anchoredProfile.SetValueArea(_profileTickSize, ValueAreaRangePct, _instrument.MasterInstrument);
 		}
 		#endregion
 
@@ -750,7 +755,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				Peaks						= new List<double>();
 			}
 
-			public void GetPeaks(double profileTickSize, int peakStrength)
+			public void GetPeaks(double profileTickSize, int peakStrength, MasterInstrument masterInstrument)
 			{
 				if (PriceData == null)
 					return;
@@ -764,9 +769,10 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				int			valleyRows		= 0;
 				bool		searchPeak		= true;
 
-				// Rows are walked from the highest price down in steps of the row size. Prices
-				// absent from PriceData count as zero volume, so gaps act as valleys.
-				for (double price = MaxPrice; price >= MinPrice; price -= profileTickSize)
+				// Rows are walked from the highest price down in steps of the row size, each
+				// rounded to the tick so that it matches the keys. Prices absent from PriceData
+				// count as zero volume, so gaps act as valleys.
+				for (double price = MaxPrice; price >= MinPrice; price = masterInstrument.RoundToTickSize(price - profileTickSize))
 				{
 					double	volume			= PriceData.ContainsKey(price) ? PriceData[price] : 0;
 
@@ -860,7 +866,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				}
 			}
 			
-			public void SetValueArea(double profileTickSize, double valueAreaRangePct)
+			public void SetValueArea(double profileTickSize, double valueAreaRangePct, MasterInstrument masterInstrument)
 			{
 				double	totalVolume			= PriceData.Values.Sum(),
 						runningTotalVol		= MaxVolume, // At the beginning, the running volume is the volume of the row with the POC
@@ -872,12 +878,12 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				// Add the bigger of the next rows above and below until the value area percentage of the total volume is reached
 				while (runningTotalVol <= totalVolume * valueAreaRangePct * 0.01)
 				{
-					double		price	= POCPrice + upIterator * profileTickSize,
-								price2	= POCPrice - downIterator * profileTickSize;
+					double		price	= masterInstrument.RoundToTickSize(POCPrice + upIterator * profileTickSize),
+								price2	= masterInstrument.RoundToTickSize(POCPrice - downIterator * profileTickSize);
 
 					// Rows are looked up by exact double keys at POC plus or minus multiples of
-					// the row size. A gap row with no entry stops that side, and if both
-					// neighbours are missing the loop ends early even below the target.
+					// the row size, rounded to the tick. A gap row with no entry stops that side,
+					// and if both neighbours are missing the loop ends early even below the target.
 					if (PriceData.ContainsKey(price) && PriceData.ContainsKey(price2))
 					{
 						// If VAH level volume is bigger than VAL level volume, estimate new VAH price

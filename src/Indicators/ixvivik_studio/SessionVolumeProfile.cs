@@ -223,64 +223,71 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 
         protected override void OnBarUpdate()
         {            
-            if (BarsInProgress == 1)
+            // OnRender reads the same dictionaries and session list on another thread.
+            lock (BVD)
             {
-                // Secondary-series volume is credited to the primary bar after the last closed
-                // one, that is, the primary bar now forming. On Calculate.OnBarClose the secondary
-                // bars inside a primary bar close before that primary bar does, so this key is the
-                // index the primary bar will have when it closes.
-                int CB = CurrentBars[0] + 1;
-
-                if (!BVD.ContainsKey(CB))
-                    BVD.Add(CB, new BarData()); 
-
-                if(Source == SOURCE.Ticks)
+                if (BarsInProgress == 1)
                 {
-                    double tickPrice = GetProfilePrice(Close[0]);
+                    // Secondary-series volume is credited to the primary bar after the last closed
+                    // one, that is, the primary bar now forming. On Calculate.OnBarClose the secondary
+                    // bars inside a primary bar close before that primary bar does, so this key is the
+                    // index the primary bar will have when it closes.
+                    int CB = CurrentBars[0] + 1;
 
-                    if (!BVD[CB].PriceData.ContainsKey(tickPrice))
-                        BVD[CB].PriceData.Add(tickPrice, Volume[0]);
-                    else
-                        BVD[CB].PriceData[tickPrice] += Volume[0];
-                }
-                else if(Source == SOURCE.Minutes)
-                {
-                    // With no price range (High equals Low), the whole bar volume goes to a single
-                    // level. Otherwise it is split evenly per tick of range. Example: 100
-                    // contracts over a 4-tick range gives 25 added to each level the loop visits.
-                    double minuteDelta = Volume[0];
-                    double priceBinRange = (High[0] - Low[0]) / TickSize;
+                    if (!BVD.ContainsKey(CB))
+                        BVD.Add(CB, new BarData()); 
 
-                    if (priceBinRange > 0)
-                        minuteDelta = Volume[0] / priceBinRange;
-
-                    double bidCumVol = minuteDelta;
-
-                    // The loop visits every tick from Low up to High inclusive. Several ticks can
-                    // fall into the same row, so a row can collect several shares.
-                    for (double priceLevel = Low[0]; priceLevel <= High[0]; priceLevel += TickSize) 
+                    if(Source == SOURCE.Ticks)
                     {
-                        double tickPrice = GetProfilePrice(priceLevel);
+                        double tickPrice = GetProfilePrice(Close[0]);
 
                         if (!BVD[CB].PriceData.ContainsKey(tickPrice))
-                            BVD[CB].PriceData.Add(tickPrice, bidCumVol);
+                            BVD[CB].PriceData.Add(tickPrice, Volume[0]);
                         else
-                            BVD[CB].PriceData[tickPrice] += bidCumVol;
+                            BVD[CB].PriceData[tickPrice] += Volume[0];
+                    }
+                    else if(Source == SOURCE.Minutes)
+                    {
+                        // With no price range (High equals Low), the whole bar volume goes to a single
+                        // level. Otherwise it is split evenly over the levels from Low to High, both
+                        // included. Example: 100 contracts over a 4-tick range gives 20 added to each
+                        // of the 5 levels the loop visits.
+                        double minuteDelta = Volume[0];
+                        double priceBinRange = (High[0] - Low[0]) / TickSize;
+
+                        if (priceBinRange > 0)
+                            minuteDelta = Volume[0] / (priceBinRange + 1);
+
+                        double bidCumVol = minuteDelta;
+
+                        // The loop visits every tick from Low up to High inclusive. Several ticks can
+                        // fall into the same row, so a row can collect several shares. Each step is
+                        // rounded to the tick, so a tick size that is not exact in binary does not
+                        // drift past High or across a row boundary.
+                        for (double priceLevel = Low[0]; priceLevel <= High[0] + TickSize / 2; priceLevel = Instrument.MasterInstrument.RoundToTickSize(priceLevel + TickSize)) 
+                        {
+                            double tickPrice = GetProfilePrice(priceLevel);
+
+                            if (!BVD[CB].PriceData.ContainsKey(tickPrice))
+                                BVD[CB].PriceData.Add(tickPrice, bidCumVol);
+                            else
+                                BVD[CB].PriceData[tickPrice] += bidCumVol;
+                        }
                     }
                 }
-            }
-            else if (BarsInProgress == _sessionBars)
-            {
-                // A session starts on the primary bar index current at the first bar of a session
-                // on the session series. That series is the primary one (index 0) or the added
-                // trading-hours series (index 2).
-                if (BarsArray[_sessionBars].IsFirstBarOfSession)
-                    _sessions.Add(new SessionData(CurrentBars[0]));
+                else if (BarsInProgress == _sessionBars)
+                {
+                    // A session starts on the primary bar index current at the first bar of a session
+                    // on the session series. That series is the primary one (index 0) or the added
+                    // trading-hours series (index 2).
+                    if (BarsArray[_sessionBars].IsFirstBarOfSession)
+                        _sessions.Add(new SessionData(CurrentBars[0]));
 
-                // Bars with no collected volume are skipped, so EndIdx only advances on bars that
-                // carry data.
-                if (_sessions.Count > 0 && BVD.ContainsKey(CurrentBars[0]))
-                    _sessions[_sessions.Count - 1].Update(CurrentBars[0], BVD[CurrentBars[0]]);
+                    // Bars with no collected volume are skipped, so EndIdx only advances on bars that
+                    // carry data.
+                    if (_sessions.Count > 0 && BVD.ContainsKey(CurrentBars[0]))
+                        _sessions[_sessions.Count - 1].Update(CurrentBars[0], BVD[CurrentBars[0]]);
+                }
             }
         }
 
@@ -484,7 +491,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                     y2 = yPOC + rowHeight;
                 }
 
-                priceLevel -= _profileTickSize;
+                priceLevel = Instrument.MasterInstrument.RoundToTickSize(priceLevel - _profileTickSize);
             }
 		}
         /// <summary>
@@ -513,9 +520,10 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
             /// for the following trough. A peak is accepted once at least peakStrength rows below
             /// it stay under its volume and more than twice peakStrength rows have been counted
             /// since the search began. The trough phase then waits under the same rule before the
-            /// next peak search. Missing rows count as zero volume.
+            /// next peak search. Missing rows count as zero volume. Each row price is rounded to
+            /// the tick, so it matches the keys when the row size is not exact in binary.
             /// </summary>
-            public void GetPeaks(double profileTickSize, int peakStrength)
+            public void GetPeaks(double profileTickSize, int peakStrength, MasterInstrument masterInstrument)
             {
                 if (PriceData == null)
                     return;
@@ -641,7 +649,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                         }
                     }
 
-                    price -= profileTickSize;
+                    price = masterInstrument.RoundToTickSize(price - profileTickSize);
                 }
             }
             /// <summary>
@@ -649,9 +657,10 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
             /// larger neighbour, or both on a tie. It continues while the accumulated volume is at
             /// most the target share of the total. Example: a total of 1000 at 68% gives a target
             /// of 680. A side stops growing at the first missing row. When both sides are missing,
-            /// the area stops short of the target.
+            /// the area stops short of the target. Row prices are rounded to the tick, so they
+            /// match the keys when the row size is not exact in binary.
             /// </summary>
-            public void SetValueArea(double valueAreaRangePct, double tickSize)
+            public void SetValueArea(double valueAreaRangePct, double tickSize, MasterInstrument masterInstrument)
             {
                 double totalVol = PriceData.Values.Sum();
 
@@ -664,8 +673,8 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 
                 while (tmpValue <= totalVol * valueAreaRangePct * 0.01)
                 {
-                    double priceLevelUp = POCPrice + valIdxUp * tickSize;
-                    double priceLevelDwn = POCPrice - valIdxLow * tickSize;
+                    double priceLevelUp = masterInstrument.RoundToTickSize(POCPrice + valIdxUp * tickSize);
+                    double priceLevelDwn = masterInstrument.RoundToTickSize(POCPrice - valIdxLow * tickSize);
 
                     if (PriceData.ContainsKey(priceLevelUp) && PriceData.ContainsKey(priceLevelDwn))
                     {
@@ -730,259 +739,263 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 
             try
             {
-                int sessionFound = -1;
-
-                // Sessions are searched from newest to oldest. A bar past a session's end and
-                // before the next session's start maps to the next session's index. This can equal
-                // Count, meaning after the last recorded session.
-                for (int sessionIdx = _sessions.Count - 1; sessionIdx >= 0; sessionIdx--)
+                // OnBarUpdate adds to the same dictionaries and session list on another thread.
+                lock (BVD)
                 {
-                    if (barIdx >= _sessions[sessionIdx].StartIdx && barIdx <= _sessions[sessionIdx].EndIdx)
+                    int sessionFound = -1;
+
+                    // Sessions are searched from newest to oldest. A bar past a session's end and
+                    // before the next session's start maps to the next session's index. This can equal
+                    // Count, meaning after the last recorded session.
+                    for (int sessionIdx = _sessions.Count - 1; sessionIdx >= 0; sessionIdx--)
                     {
-                        sessionFound = sessionIdx;
-                        break;
+                        if (barIdx >= _sessions[sessionIdx].StartIdx && barIdx <= _sessions[sessionIdx].EndIdx)
+                        {
+                            sessionFound = sessionIdx;
+                            break;
+                        }
+                        else if (barIdx > _sessions[sessionIdx].EndIdx && (sessionIdx == _sessions.Count - 1 || barIdx <= _sessions[sessionIdx + 1].StartIdx))
+                        {
+                            // barIdx lies after this session
+                            sessionFound = sessionIdx + 1;
+                            break;
+                        }
                     }
-                    else if (barIdx > _sessions[sessionIdx].EndIdx && (sessionIdx == _sessions.Count - 1 || barIdx <= _sessions[sessionIdx + 1].StartIdx))
+
+                    if (sessionFound == -1)
+                        return null;
+
+                    switch (DisplayMode)
                     {
-                        // barIdx lies after this session
-                        sessionFound = sessionIdx + 1;
-                        break;
-                    }
-                }
-
-                if (sessionFound == -1)
-                    return null;
-
-                switch (DisplayMode)
-                {
-                    case DISPLAY_MODE.EverySession:
-                        {
-                            for (int idx = _sessions[sessionFound].StartIdx; idx <= _sessions[sessionFound].EndIdx; idx++)
+                        case DISPLAY_MODE.EverySession:
                             {
-                                if (!BVD.ContainsKey(idx))
-                                    continue;
-
-                                foreach (var kv in BVD[idx].PriceData)
+                                for (int idx = _sessions[sessionFound].StartIdx; idx <= _sessions[sessionFound].EndIdx; idx++)
                                 {
-                                    if (!profile.PriceData.ContainsKey(kv.Key))
-                                        profile.PriceData.Add(kv.Key, kv.Value);
-                                    else
-                                        profile.PriceData[kv.Key] += kv.Value;
-
-                                    if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
-                                    {
-                                        profile.MaxVolume = profile.PriceData[kv.Key];
-                                        profile.POCPrice = kv.Key;
-                                    }
-
-                                    // Zero is used as the "not set yet" mark for MaxPrice and
-                                    // MinPrice. The same holds for MaxVolume above, where the
-                                    // first row added always becomes the POC.
-                                    profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
-                                    profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
-                                }
-                            }
-
-                            break;
-                        }
-                    case DISPLAY_MODE.CurrentSession:
-                        {
-                            // A bar beyond the last recorded session has no current session to
-                            // show.
-                            if (sessionFound >= _sessions.Count)
-                                return null;
-
-                            for (int idx = _sessions[sessionFound].StartIdx; idx <= barIdx; idx++)
-                            {
-                                if (!BVD.ContainsKey(idx))
-                                    continue;
-
-                                foreach(var kv in BVD[idx].PriceData)
-                                {
-                                    if (!profile.PriceData.ContainsKey(kv.Key))
-                                        profile.PriceData.Add(kv.Key, kv.Value);
-                                    else
-                                        profile.PriceData[kv.Key] += kv.Value;
-
-                                    if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
-                                    {
-                                        profile.MaxVolume = profile.PriceData[kv.Key];
-                                        profile.POCPrice = kv.Key;
-                                    }
-
-                                    profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
-                                    profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
-                                }
-                            }
-
-                            break;
-                        }
-                    case DISPLAY_MODE.PreviousSession:
-                        {
-                            // The first session has no previous session.
-                            if (sessionFound == 0)
-                                return null;
-
-                            SessionData previous = _sessions[sessionFound - 1];
-
-                            for (int idx = previous.StartIdx; idx <= previous.EndIdx; idx++)
-                            {
-                                if (!BVD.ContainsKey(idx))
-                                    continue;
-
-                                foreach (var kv in BVD[idx].PriceData)
-                                {
-                                    if (!profile.PriceData.ContainsKey(kv.Key))
-                                        profile.PriceData.Add(kv.Key, kv.Value);
-                                    else
-                                        profile.PriceData[kv.Key] += kv.Value;
-
-                                    if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
-                                    {
-                                        profile.MaxVolume = profile.PriceData[kv.Key];
-                                        profile.POCPrice = kv.Key;
-                                    }
-
-                                    profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
-                                    profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
-                                }
-                            }
-                            break;
-                        }
-                    case DISPLAY_MODE.CurrentWeek:
-                        {
-                            DateTime dt = BarsArray[0].GetTime(barIdx);
-                            // The week starts on the Sunday on or before the bar's calendar date.
-                            DateTime start = dt.Date.AddDays(-(int)dt.DayOfWeek); // sunday
-
-                            int firstSession = sessionFound;
-
-                            for (int i = sessionFound; i >= 0; i--)
-                            {
-                                if (sessionFound < _sessions.Count)
-                                {
-                                    if (BarsArray[0].GetTime(_sessions[i].StartIdx).Date < start)
-                                        break;
-
-                                    firstSession = i;
-                                }
-                            }
-
-                            // Earlier sessions of the week use their accumulated SessionData
-                            // totals. The bar's own session is added below from per-bar data, only
-                            // up to barIdx.
-                            for (int s = firstSession; s < sessionFound; s++)
-                            {
-                                foreach (var kv in this._sessions[s].PriceData)
-                                {
-                                    if (!profile.PriceData.ContainsKey(kv.Key))
-                                        profile.PriceData.Add(kv.Key, kv.Value);
-                                    else
-                                        profile.PriceData[kv.Key] += kv.Value;
-
-                                    if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
-                                    {
-                                        profile.MaxVolume = profile.PriceData[kv.Key];
-                                        profile.POCPrice = kv.Key;
-                                    }
-
-                                    profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
-                                    profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
-                                }
-                            }
-
-                            if (sessionFound >= _sessions.Count)
-                                break;
-
-                            for (int idx = _sessions[sessionFound].StartIdx; idx <= barIdx; idx++)
-                            {
-                                if (!BVD.ContainsKey(idx))
-                                    continue;
-
-                                foreach (var kv in BVD[idx].PriceData)
-                                {
-                                    if (!profile.PriceData.ContainsKey(kv.Key))
-                                        profile.PriceData.Add(kv.Key, kv.Value);
-                                    else
-                                        profile.PriceData[kv.Key] += kv.Value;
-
-                                    if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
-                                    {
-                                        profile.MaxVolume = profile.PriceData[kv.Key];
-                                        profile.POCPrice = kv.Key;
-                                    }
-
-                                    profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
-                                    profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
-                                }
-                            }
-
-                            break;
-                        }
-                    case DISPLAY_MODE.PreviousWeek:
-                        {
-                            var dt = BarsArray[0].GetTime(barIdx);
-
-                            // The previous week runs from the Sunday seven days before through the
-                            // day before this week's Sunday.
-                            DateTime end = dt.Date.AddDays(-(int)dt.DayOfWeek);  // sunday
-                            DateTime start = end.AddDays(-7); // previous sunday
-
-                            int firstSession = sessionFound;
-                            int lastSession = 0;
-
-                            for (int i = sessionFound; i >= 0; i--)
-                            {
-                                if (sessionFound < _sessions.Count)
-                                {
-                                    // The newest session starting before this week's Sunday closes
-                                    // the range. Zero doubles as "not found yet" here.
-                                    if (lastSession == 0 && BarsArray[0].GetTime(_sessions[i].StartIdx).Date < end)
-                                    {
-                                        lastSession = i;
+                                    if (!BVD.ContainsKey(idx))
                                         continue;
-                                    }
 
-                                    // Sessions starting before the previous Sunday end the
-                                    // backward walk.
-                                    if (!(BarsArray[0].GetTime(_sessions[i].StartIdx).Date >= start))
-                                        break;
-
-                                    firstSession = i;
-                                }
-                            }
-
-                            for (int s = firstSession; s <= lastSession; s++)
-                            {
-                                foreach (var kv in this._sessions[s].PriceData)
-                                {
-                                    if (!profile.PriceData.ContainsKey(kv.Key))
-                                        profile.PriceData.Add(kv.Key, kv.Value);
-                                    else 
-                                        profile.PriceData[kv.Key] += kv.Value;
-
-                                    if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
+                                    foreach (var kv in BVD[idx].PriceData)
                                     {
-                                        profile.MaxVolume = profile.PriceData[kv.Key];
-                                        profile.POCPrice = kv.Key;
+                                        if (!profile.PriceData.ContainsKey(kv.Key))
+                                            profile.PriceData.Add(kv.Key, kv.Value);
+                                        else
+                                            profile.PriceData[kv.Key] += kv.Value;
+
+                                        if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
+                                        {
+                                            profile.MaxVolume = profile.PriceData[kv.Key];
+                                            profile.POCPrice = kv.Key;
+                                        }
+
+                                        // Zero is used as the "not set yet" mark for MaxPrice and
+                                        // MinPrice. The same holds for MaxVolume above, where the
+                                        // first row added always becomes the POC.
+                                        profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
+                                        profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
                                     }
-
-                                    profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
-                                    profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
                                 }
-                            }
-                            break;
-                        }
-                    default:
-                        {
-                            return null;
-                        }
-                }
 
-                // The peaks and the value area are computed in row-height steps, so they use the
-                // row size, not the instrument tick.
-                profile.GetPeaks(_profileTickSize, PeakStrength);
-                profile.SetValueArea(ValueAreaRangePct, _profileTickSize);
+                                break;
+                            }
+                        case DISPLAY_MODE.CurrentSession:
+                            {
+                                // A bar beyond the last recorded session has no current session to
+                                // show.
+                                if (sessionFound >= _sessions.Count)
+                                    return null;
+
+                                for (int idx = _sessions[sessionFound].StartIdx; idx <= barIdx; idx++)
+                                {
+                                    if (!BVD.ContainsKey(idx))
+                                        continue;
+
+                                    foreach(var kv in BVD[idx].PriceData)
+                                    {
+                                        if (!profile.PriceData.ContainsKey(kv.Key))
+                                            profile.PriceData.Add(kv.Key, kv.Value);
+                                        else
+                                            profile.PriceData[kv.Key] += kv.Value;
+
+                                        if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
+                                        {
+                                            profile.MaxVolume = profile.PriceData[kv.Key];
+                                            profile.POCPrice = kv.Key;
+                                        }
+
+                                        profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
+                                        profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
+                                    }
+                                }
+
+                                break;
+                            }
+                        case DISPLAY_MODE.PreviousSession:
+                            {
+                                // The first session has no previous session.
+                                if (sessionFound == 0)
+                                    return null;
+
+                                SessionData previous = _sessions[sessionFound - 1];
+
+                                for (int idx = previous.StartIdx; idx <= previous.EndIdx; idx++)
+                                {
+                                    if (!BVD.ContainsKey(idx))
+                                        continue;
+
+                                    foreach (var kv in BVD[idx].PriceData)
+                                    {
+                                        if (!profile.PriceData.ContainsKey(kv.Key))
+                                            profile.PriceData.Add(kv.Key, kv.Value);
+                                        else
+                                            profile.PriceData[kv.Key] += kv.Value;
+
+                                        if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
+                                        {
+                                            profile.MaxVolume = profile.PriceData[kv.Key];
+                                            profile.POCPrice = kv.Key;
+                                        }
+
+                                        profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
+                                        profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
+                                    }
+                                }
+                                break;
+                            }
+                        case DISPLAY_MODE.CurrentWeek:
+                            {
+                                DateTime dt = BarsArray[0].GetTime(barIdx);
+                                // The week starts on the Sunday on or before the bar's calendar date.
+                                DateTime start = dt.Date.AddDays(-(int)dt.DayOfWeek); // sunday
+
+                                int firstSession = sessionFound;
+
+                                for (int i = sessionFound; i >= 0; i--)
+                                {
+                                    if (i < _sessions.Count)
+                                    {
+                                        if (BarsArray[0].GetTime(_sessions[i].StartIdx).Date < start)
+                                            break;
+
+                                        firstSession = i;
+                                    }
+                                }
+
+                                // Earlier sessions of the week use their accumulated SessionData
+                                // totals. The bar's own session is added below from per-bar data, only
+                                // up to barIdx.
+                                for (int s = firstSession; s < sessionFound; s++)
+                                {
+                                    foreach (var kv in this._sessions[s].PriceData)
+                                    {
+                                        if (!profile.PriceData.ContainsKey(kv.Key))
+                                            profile.PriceData.Add(kv.Key, kv.Value);
+                                        else
+                                            profile.PriceData[kv.Key] += kv.Value;
+
+                                        if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
+                                        {
+                                            profile.MaxVolume = profile.PriceData[kv.Key];
+                                            profile.POCPrice = kv.Key;
+                                        }
+
+                                        profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
+                                        profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
+                                    }
+                                }
+
+                                if (sessionFound >= _sessions.Count)
+                                    break;
+
+                                for (int idx = _sessions[sessionFound].StartIdx; idx <= barIdx; idx++)
+                                {
+                                    if (!BVD.ContainsKey(idx))
+                                        continue;
+
+                                    foreach (var kv in BVD[idx].PriceData)
+                                    {
+                                        if (!profile.PriceData.ContainsKey(kv.Key))
+                                            profile.PriceData.Add(kv.Key, kv.Value);
+                                        else
+                                            profile.PriceData[kv.Key] += kv.Value;
+
+                                        if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
+                                        {
+                                            profile.MaxVolume = profile.PriceData[kv.Key];
+                                            profile.POCPrice = kv.Key;
+                                        }
+
+                                        profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
+                                        profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
+                                    }
+                                }
+
+                                break;
+                            }
+                        case DISPLAY_MODE.PreviousWeek:
+                            {
+                                var dt = BarsArray[0].GetTime(barIdx);
+
+                                // The previous week runs from the Sunday seven days before through the
+                                // day before this week's Sunday.
+                                DateTime end = dt.Date.AddDays(-(int)dt.DayOfWeek);  // sunday
+                                DateTime start = end.AddDays(-7); // previous sunday
+
+                                int firstSession = sessionFound;
+                                int lastSession = 0;
+
+                                for (int i = sessionFound; i >= 0; i--)
+                                {
+                                    if (i < _sessions.Count)
+                                    {
+                                        // The newest session starting before this week's Sunday closes
+                                        // the range, and opens it too when it is the previous week's
+                                        // only session. Zero doubles as "not found yet" here.
+                                        if (lastSession == 0 && BarsArray[0].GetTime(_sessions[i].StartIdx).Date < end)
+                                        {
+                                            lastSession = i;
+                                        }
+
+                                        // Sessions starting before the previous Sunday end the
+                                        // backward walk.
+                                        if (!(BarsArray[0].GetTime(_sessions[i].StartIdx).Date >= start))
+                                            break;
+
+                                        firstSession = i;
+                                    }
+                                }
+
+                                for (int s = firstSession; s <= lastSession; s++)
+                                {
+                                    foreach (var kv in this._sessions[s].PriceData)
+                                    {
+                                        if (!profile.PriceData.ContainsKey(kv.Key))
+                                            profile.PriceData.Add(kv.Key, kv.Value);
+                                        else 
+                                            profile.PriceData[kv.Key] += kv.Value;
+
+                                        if (profile.MaxVolume == 0 || profile.PriceData[kv.Key] > profile.MaxVolume)
+                                        {
+                                            profile.MaxVolume = profile.PriceData[kv.Key];
+                                            profile.POCPrice = kv.Key;
+                                        }
+
+                                        profile.MaxPrice = profile.MaxPrice == 0 ? kv.Key : Math.Max(profile.MaxPrice, kv.Key);
+                                        profile.MinPrice = profile.MinPrice == 0 ? kv.Key : Math.Min(profile.MinPrice, kv.Key);
+                                    }
+                                }
+                                break;
+                            }
+                        default:
+                            {
+                                return null;
+                            }
+                    }
+
+                    // The peaks and the value area are computed in row-height steps, so they use the
+                    // row size, not the instrument tick.
+                    profile.GetPeaks(_profileTickSize, PeakStrength, Instrument.MasterInstrument);
+                    profile.SetValueArea(ValueAreaRangePct, _profileTickSize, Instrument.MasterInstrument);
+                }
             }
             catch(Exception e)
             {
