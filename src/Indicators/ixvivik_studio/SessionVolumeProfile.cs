@@ -528,124 +528,124 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                 if (PriceData == null)
                     return;
 
-                double localMaxPrice = 0.0;
+                double peakPrice = 0.0;
 
-                double NPVAA = double.MinValue;
-                double NPVAB = double.MaxValue;
+                double maxVolume = double.MinValue;
+                double minVolume = double.MaxValue;
 
-                int CTA = 0;
-                int CTP = 0;
-                int CNA = 0;
-                int CNP = 0;
+                int rowsSinceMax = 0;
+                int rowsSinceMin = 0;
+                int peakRows = 0;
+                int valleyRows = 0;
 
-                bool Search = true;
+                bool searchPeak = true;
 
                 double price = MaxPrice;
 
                 while (price >= MinPrice)
                 {
-                    double priceValue = PriceData.ContainsKey(price) ? PriceData[price] : 0;
+                    double volume = PriceData.ContainsKey(price) ? PriceData[price] : 0;
 
-                    if (Search == true)
+                    if (searchPeak == true)
                     {
                         // Greater-or-equal means that, on a plateau, the lowest row of equal
                         // volume becomes the candidate peak.
-                        if (priceValue >= NPVAA)
+                        if (volume >= maxVolume)
                         {
-                            localMaxPrice = price;
+                            peakPrice = price;
 
-                            NPVAA = priceValue;
-                            NPVAB = priceValue;
+                            maxVolume = volume;
+                            minVolume = volume;
 
-                            CTA = 0;
-                            CTP = 0;
-                            CNP = 0;
+                            rowsSinceMax = 0;
+                            rowsSinceMin = 0;
+                            valleyRows = 0;
                         }
                         else
                         {
-                            if (NPVAA > double.MinValue)
+                            if (maxVolume > double.MinValue)
                             {
-                                CTA++;
+                                rowsSinceMax++;
                             }
 
-                            if (priceValue < NPVAB)
+                            if (volume < minVolume)
                             {
-                                NPVAB = priceValue;
-                                CTP = 0;
+                                minVolume = volume;
+                                rowsSinceMin = 0;
                             }
                             else
                             {
-                                if (NPVAB < double.MaxValue)
+                                if (minVolume < double.MaxValue)
                                 {
-                                    CTP++;
+                                    rowsSinceMin++;
                                 }
                             }
 
-                            CNP++;
+                            valleyRows++;
                         }
 
-                        CNA++;
+                        peakRows++;
 
-                        if ((CTA >= peakStrength) && (CNA > (peakStrength * 2)))
+                        if ((rowsSinceMax >= peakStrength) && (peakRows > (peakStrength * 2)))
                         {
-                            Peaks.Add(localMaxPrice);
+                            Peaks.Add(peakPrice);
 
-                            Search = false;
+                            searchPeak = false;
                             // Resetting the maximum lets the trough phase track the next rise as a
                             // new candidate.
-                            NPVAA = double.MinValue; 
-                            CTA = 0;
-                            CNA = 0;
+                            maxVolume = double.MinValue; 
+                            rowsSinceMax = 0;
+                            peakRows = 0;
                         }
                     }
                     else
                     {
                         // A new low restarts the peak counters, so a candidate peak must rise
                         // after the lowest trough.
-                        if (priceValue <= NPVAB)
+                        if (volume <= minVolume)
                         {
-                            NPVAB = priceValue;
-                            CTP = 0;
+                            minVolume = volume;
+                            rowsSinceMin = 0;
 
-                            NPVAA = priceValue;
-                            CTA = 0;
-                            CNA = 0;
+                            maxVolume = volume;
+                            rowsSinceMax = 0;
+                            peakRows = 0;
                         }
                         else
                         {
-                            if (NPVAB < double.MaxValue)
+                            if (minVolume < double.MaxValue)
                             {
-                                CTP++;
+                                rowsSinceMin++;
                             }
 
-                            if (priceValue > NPVAA)
+                            if (volume > maxVolume)
                             {
-                                localMaxPrice = price;
+                                peakPrice = price;
 
-                                NPVAA = priceValue;
-                                CTA = 0;
+                                maxVolume = volume;
+                                rowsSinceMax = 0;
                             }
                             else
                             {
-                                if (NPVAA > double.MinValue)
+                                if (maxVolume > double.MinValue)
                                 {
-                                    CTA++;
+                                    rowsSinceMax++;
                                 }
                             }
 
-                            CNA++;
+                            peakRows++;
                         }
 
-                        CNP++;
+                        valleyRows++;
 
-                        if ((CTP >= peakStrength) && (CNP > (peakStrength * 2)))
+                        if ((rowsSinceMin >= peakStrength) && (valleyRows > (peakStrength * 2)))
                         {
-                            Search = true;
+                            searchPeak = true;
 
-                            NPVAB = double.MaxValue;
+                            minVolume = double.MaxValue;
 
-                            CTP = 0;
-                            CNP = 0;
+                            rowsSinceMin = 0;
+                            valleyRows = 0;
                         }
                     }
 
@@ -660,56 +660,56 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
             /// the area stops short of the target. Row prices are rounded to the tick, so they
             /// match the keys when the row size is not exact in binary.
             /// </summary>
-            public void SetValueArea(double valueAreaRangePct, double tickSize, MasterInstrument masterInstrument)
+            public void SetValueArea(double valueAreaRangePct, double profileTickSize, MasterInstrument masterInstrument)
             {
                 double totalVol = PriceData.Values.Sum();
 
                 int valIdxUp = 1;
                 int valIdxLow = 1;
                 // Starts with the POC row's own volume.
-                double tmpValue = MaxVolume;
+                double vaVolume = MaxVolume;
                 double vahPrice = POCPrice;
                 double valPrice = POCPrice;
 
-                while (tmpValue <= totalVol * valueAreaRangePct * 0.01)
+                while (vaVolume <= totalVol * valueAreaRangePct * 0.01)
                 {
-                    double priceLevelUp = masterInstrument.RoundToTickSize(POCPrice + valIdxUp * tickSize);
-                    double priceLevelDwn = masterInstrument.RoundToTickSize(POCPrice - valIdxLow * tickSize);
+                    double priceLevelUp = masterInstrument.RoundToTickSize(POCPrice + valIdxUp * profileTickSize);
+                    double priceLevelDwn = masterInstrument.RoundToTickSize(POCPrice - valIdxLow * profileTickSize);
 
                     if (PriceData.ContainsKey(priceLevelUp) && PriceData.ContainsKey(priceLevelDwn))
                     {
                         if (PriceData[priceLevelUp] > PriceData[priceLevelDwn])
                         {
-                            tmpValue  += PriceData[priceLevelUp];
+                            vaVolume  += PriceData[priceLevelUp];
                             vahPrice   = priceLevelUp;
                             valIdxUp  += 1;
                         }
                         else if (PriceData[priceLevelUp] < PriceData[priceLevelDwn])
                         {
-                            tmpValue  += PriceData[priceLevelDwn];
+                            vaVolume  += PriceData[priceLevelDwn];
                             valPrice   = priceLevelDwn;
                             valIdxLow += 1;
                         }
                         else if (PriceData[priceLevelUp] == PriceData[priceLevelDwn])
                         {
-                            tmpValue  += PriceData[priceLevelUp];
+                            vaVolume  += PriceData[priceLevelUp];
                             vahPrice   = priceLevelUp;
                             valIdxUp  += 1;
 
-                            tmpValue  += PriceData[priceLevelDwn];
+                            vaVolume  += PriceData[priceLevelDwn];
                             valPrice   = priceLevelDwn;
                             valIdxLow += 1;
                         }
                     }
                     else if (PriceData.ContainsKey(priceLevelUp))
                     {
-                        tmpValue  += PriceData[priceLevelUp];
+                        vaVolume  += PriceData[priceLevelUp];
                         vahPrice   = priceLevelUp;
                         valIdxUp  += 1;
                     }
                     else if (PriceData.ContainsKey(priceLevelDwn))
                     {
-                        tmpValue  += PriceData[priceLevelDwn];
+                        vaVolume  += PriceData[priceLevelDwn];
                         valPrice   = priceLevelDwn;
                         valIdxLow += 1;
                     }
