@@ -232,19 +232,19 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                     // one, that is, the primary bar now forming. On Calculate.OnBarClose the secondary
                     // bars inside a primary bar close before that primary bar does, so this key is the
                     // index the primary bar will have when it closes.
-                    int CB = CurrentBars[0] + 1;
+                    int barIdx = CurrentBars[0] + 1;
 
-                    if (!BVD.ContainsKey(CB))
-                        BVD.Add(CB, new BarData()); 
+                    if (!BVD.ContainsKey(barIdx))
+                        BVD.Add(barIdx, new BarData()); 
 
                     if(Source == SOURCE.Ticks)
                     {
                         double tickPrice = GetProfilePrice(Close[0]);
 
-                        if (!BVD[CB].PriceData.ContainsKey(tickPrice))
-                            BVD[CB].PriceData.Add(tickPrice, Volume[0]);
+                        if (!BVD[barIdx].PriceData.ContainsKey(tickPrice))
+                            BVD[barIdx].PriceData.Add(tickPrice, Volume[0]);
                         else
-                            BVD[CB].PriceData[tickPrice] += Volume[0];
+                            BVD[barIdx].PriceData[tickPrice] += Volume[0];
                     }
                     else if(Source == SOURCE.Minutes)
                     {
@@ -252,13 +252,11 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                         // level. Otherwise it is split evenly over the levels from Low to High, both
                         // included. Example: 100 contracts over a 4-tick range gives 20 added to each
                         // of the 5 levels the loop visits.
-                        double minuteDelta = Volume[0];
+                        double levelVolume = Volume[0];
                         double priceBinRange = (High[0] - Low[0]) / TickSize;
 
                         if (priceBinRange > 0)
-                            minuteDelta = Volume[0] / (priceBinRange + 1);
-
-                        double bidCumVol = minuteDelta;
+                            levelVolume = Volume[0] / (priceBinRange + 1);
 
                         // The loop visits every tick from Low up to High inclusive. Several ticks can
                         // fall into the same row, so a row can collect several shares. Each step is
@@ -268,10 +266,10 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                         {
                             double tickPrice = GetProfilePrice(priceLevel);
 
-                            if (!BVD[CB].PriceData.ContainsKey(tickPrice))
-                                BVD[CB].PriceData.Add(tickPrice, bidCumVol);
+                            if (!BVD[barIdx].PriceData.ContainsKey(tickPrice))
+                                BVD[barIdx].PriceData.Add(tickPrice, levelVolume);
                             else
-                                BVD[CB].PriceData[tickPrice] += bidCumVol;
+                                BVD[barIdx].PriceData[tickPrice] += levelVolume;
                         }
                     }
                 }
@@ -368,24 +366,24 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
             // key are drawn as zero volume.
             double priceLevel = _chartProfile.MaxPrice;
 
-            float y2 = 0;
+            float previousRowBottom = 0;
 
             while (priceLevel >= _chartProfile.MinPrice) 
             {
                 float y1 = chartScale.GetYByValue(priceLevel);
-                float y2temp = chartScale.GetYByValue(priceLevel + _profileTickSize);
+                float y2 = chartScale.GetYByValue(priceLevel + _profileTickSize);
                 
-                float rowHeight = y1 - y2temp;
+                float rowHeight = y1 - y2;
                 float y = y1 - rowHeight / 2;
                 
                 // After the first visible row, each row starts where the previous one ended, so
                 // rows abut without gaps or overlap from rounding. The first row is centred on its
                 // price.
-                float yPOC = y2 != 0 ? y2 : y;
+                float rowTop = previousRowBottom != 0 ? previousRowBottom : y;
 
-                // Rows entirely above or below the panel are skipped. y2 is updated only for drawn
-                // rows.
-                if (!(yPOC + rowHeight < 0) && !(yPOC > this.ChartPanel.H))
+                // Rows entirely above or below the panel are skipped. previousRowBottom is updated
+                // only for drawn rows.
+                if (!(rowTop + rowHeight < 0) && !(rowTop > this.ChartPanel.H))
                 {
                     double volume = _chartProfile.PriceData.ContainsKey(priceLevel) ? _chartProfile.PriceData[priceLevel] : 0;
 
@@ -428,13 +426,13 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                             }
                         }
 
-                        using (var seesionBrush = brush.ToDxBrush(RenderTarget))
+                        using (var brushDx = brush.ToDxBrush(RenderTarget))
                         {
                             // Opacity is interpolated linearly between the min and max percentages
                             // by relative volume. Example: min 36, max 69 and half the max volume
                             // give 52.5, which becomes 0.525.
-                            seesionBrush.Opacity = (ProfileMinOpacity + (ProfileMaxOpacity - ProfileMinOpacity) * (float)(volume / _chartProfile.MaxVolume)) * 0.01f;
-                            RenderTarget.FillRectangle(new SharpDX.RectangleF(x, yPOC, width, rowHeight), seesionBrush);
+                            brushDx.Opacity = (ProfileMinOpacity + (ProfileMaxOpacity - ProfileMinOpacity) * (float)(volume / _chartProfile.MaxVolume)) * 0.01f;
+                            RenderTarget.FillRectangle(new SharpDX.RectangleF(x, rowTop, width, rowHeight), brushDx);
                         }
 
                         float lineStartX;
@@ -466,7 +464,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
 
                         // Lines run through the middle of the row, from the bar's end to the panel
                         // edge, or across the session in EverySession mode.
-                        float lineY = yPOC + rowHeight / 2;
+                        float lineY = rowTop + rowHeight / 2;
                         
                         // Only one line is drawn per row. The priority is POC, then VAH, then VAL,
                         // then a high-volume node, so a node at the VAH is drawn as VAH.
@@ -488,7 +486,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                         }
                     }
 
-                    y2 = yPOC + rowHeight;
+                    previousRowBottom = rowTop + rowHeight;
                 }
 
                 priceLevel = Instrument.MasterInstrument.RoundToTickSize(priceLevel - _profileTickSize);
@@ -1063,11 +1061,7 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                         continue;
                     }
 
-                    Dictionary<double, double> PD = PriceData;
-
-                    double tmp = kv.Key;
-
-                    PD[tmp] = PD[tmp] + kv.Value;
+                    PriceData[kv.Key] += kv.Value;
                 }
 			}
 		}
@@ -1124,9 +1118,9 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
             {
                 foreach (var fi in _enumType.GetFields())
                 {
-                    var dna = (DescriptionAttribute)Attribute.GetCustomAttribute(fi, typeof(DescriptionAttribute));
+                    var attribute = (DescriptionAttribute)Attribute.GetCustomAttribute(fi, typeof(DescriptionAttribute));
 
-                    if (dna != null && (string)value == dna.Description)
+                    if (attribute != null && (string)value == attribute.Description)
                         return Enum.Parse(_enumType, fi.Name);
                 }
                 return Enum.Parse(_enumType, (string)value);
@@ -1138,9 +1132,9 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
             public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destType)
             {
                 var fi = _enumType.GetField(value.ToString());
-                var dna = (DescriptionAttribute)Attribute.GetCustomAttribute(fi, typeof(DescriptionAttribute));
-                if (dna != null)
-                    return dna.Description;
+                var attribute = (DescriptionAttribute)Attribute.GetCustomAttribute(fi, typeof(DescriptionAttribute));
+                if (attribute != null)
+                    return attribute.Description;
                 else
                     return value.ToString();
             }
@@ -1152,10 +1146,10 @@ namespace NinjaTrader.NinjaScript.Indicators.ixvivik_studio
                 foreach (var val in Enum.GetValues(_enumType))
                 {
                     var fi = _enumType.GetField(val.ToString());
-                    var dna = (DescriptionAttribute)Attribute.GetCustomAttribute(fi, typeof(DescriptionAttribute));
+                    var attribute = (DescriptionAttribute)Attribute.GetCustomAttribute(fi, typeof(DescriptionAttribute));
 
-                    if (dna != null)
-                        values.Add(dna.Description);
+                    if (attribute != null)
+                        values.Add(attribute.Description);
                     else
                         values.Add(val.ToString());
                 }
