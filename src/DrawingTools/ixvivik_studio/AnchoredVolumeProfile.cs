@@ -37,7 +37,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 		private int					_anchorLineOpacity;
 		
 		// Session Volume Profile variables
-		private object						_avp;
+		private object						_sessionVolumeProfile;
 		private FieldInfo					_fieldBVD;
 		private FieldInfo					_fieldPriceData;
 		#endregion
@@ -319,7 +319,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				case DrawingState.Normal:
 
 					// Find and load Session Volume Profile indicator on chart
-					FindAVP(chartControl);
+					FindSessionVolumeProfile(chartControl);
 
 					// Reset variable
 					_anchoredProfile							= null;
@@ -397,12 +397,12 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 		{
 			ChartPanel	chartPanel	= chartControl.ChartPanels[PanelIndex];
 
-			if (_avp == null)
+			if (_sessionVolumeProfile == null)
 			{
 				// Find and load Session Volume Profile indicator on chart
-				FindAVP(chartControl);
+				FindSessionVolumeProfile(chartControl);
 
-				if (_avp != null)
+				if (_sessionVolumeProfile != null)
 					GetVolumeProfile();
 			}
 
@@ -436,7 +436,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 			AnchorLineStroke.Opacity			= _anchorLineOpacity;
 			
 			// Display hint text if Session Volume Profile indicator is NOT found
-			if (_avp == null)
+			if (_sessionVolumeProfile == null)
 			{
 				Point hintPoint = StartAnchor.GetPoint(chartControl, chartPanel, chartScale);
 
@@ -478,11 +478,10 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 						continue;
 
 					double	volume			= _anchoredProfile.PriceData.ContainsKey(price) ? _anchoredProfile.PriceData[price] : 0;
-					double	profileWidth	= ProfileWidth;
 					// Bar width and opacity both scale linearly with the row's share of the POC
 					// volume. Example: with width 180, a row at half the max volume is 90 px wide,
 					// and opacity 36..69 gives 52.5%.
-					float	width			= (float) profileWidth * (float) (volume / _anchoredProfile.MaxVolume);
+					float	width			= ProfileWidth * (float) (volume / _anchoredProfile.MaxVolume);
 					float	x				= (float) Math.Min(dp.X, ep.X);
 					
 					if (volume > 0)
@@ -513,7 +512,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 						// Each row creates its own Direct2D brush, so it is disposed here.
 						brushDx.Dispose();
 
-						float	x2		= x + (float) profileWidth
+						float	x2		= x + ProfileWidth
 								,lineY	= top + height / 2;
 
 						// Draw Volume Profile Point of Control
@@ -538,13 +537,13 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 		}
 		#endregion
 
-		#region FindAVP
+		#region FindSessionVolumeProfile
 		// Function to find Session Volume Profile indicator on chart
-		void FindAVP(ChartControl chartControl)
+		void FindSessionVolumeProfile(ChartControl chartControl)
 		{
-			// The references are cleared first, so a failed search leaves _avp null and OnRender
-			// shows the hint text instead.
-			_avp					= null;
+			// The references are cleared first, so a failed search leaves _sessionVolumeProfile null
+			// and OnRender shows the hint text instead.
+			_sessionVolumeProfile	= null;
 			_fieldBVD				= null;
 			_fieldPriceData			= null;
 
@@ -574,7 +573,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				}
 				
 				// Save Session Volume Profile indicator reference
-				_avp				= ind;
+				_sessionVolumeProfile	= ind;
 				
 				_fieldBVD			= fieldBVD;
 				_fieldPriceData = fieldPriceData;
@@ -589,7 +588,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 		{
 			// All three reflection handles are needed, because BVD maps bar indices to per-bar
 			// objects whose PriceData field holds price-to-volume entries.
-			if (_avp == null || _fieldBVD == null || _fieldPriceData == null)
+			if (_sessionVolumeProfile == null || _fieldBVD == null || _fieldPriceData == null)
 				return null;
 
 			try
@@ -597,7 +596,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 				object						bvd;
 				Dictionary<int, Dictionary<double, double>>	result;
 
-				bvd = _fieldBVD.GetValue(_avp);
+				bvd = _fieldBVD.GetValue(_sessionVolumeProfile);
 				
 				if (bvd == null)
 				{
@@ -662,22 +661,19 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 						else
 							_anchoredProfile.PriceData.Add(pair.Key, pair.Value);
 
-						Dictionary<double, double>			data				= _anchoredProfile.PriceData;
-						double								price				= pair.Key;
-	
 						// The POC is the first price to reach the highest summed volume. A later
 						// price that only ties it does not take the POC, because the test is
 						// strictly greater.
-						if (_anchoredProfile.MaxVolume == 0 || data[price] > _anchoredProfile.MaxVolume)
+						if (_anchoredProfile.MaxVolume == 0 || _anchoredProfile.PriceData[pair.Key] > _anchoredProfile.MaxVolume)
 						{
-							_anchoredProfile.MaxVolume			= data[price];
-							_anchoredProfile.POCPrice			= price;
+							_anchoredProfile.MaxVolume			= _anchoredProfile.PriceData[pair.Key];
+							_anchoredProfile.POCPrice			= pair.Key;
 						}
 						
 						// A zero price is used to mean unset, so an actual price of 0 would be
 						// replaced by the next price seen.
-						_anchoredProfile.MaxPrice				= _anchoredProfile.MaxPrice == 0 ? price : Math.Max(_anchoredProfile.MaxPrice, price);
-						_anchoredProfile.MinPrice				= _anchoredProfile.MinPrice == 0 ? price : Math.Min(_anchoredProfile.MinPrice, price);
+						_anchoredProfile.MaxPrice				= _anchoredProfile.MaxPrice == 0 ? pair.Key : Math.Max(_anchoredProfile.MaxPrice, pair.Key);
+						_anchoredProfile.MinPrice				= _anchoredProfile.MinPrice == 0 ? pair.Key : Math.Min(_anchoredProfile.MinPrice, pair.Key);
 					}
 				}
 			}
