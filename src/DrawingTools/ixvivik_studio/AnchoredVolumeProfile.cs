@@ -239,8 +239,8 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 					return Cursors.SizeNWSE;
 			}
 
-			Point		dp = StartAnchor.GetPoint(chartControl, chartPanel, chartScale)
-							,ep;
+			Point		startPoint = StartAnchor.GetPoint(chartControl, chartPanel, chartScale)
+							,endPoint;
 			Vector		startEnd;
 
 			// Check if the mouse pointer position is hovering an anchor point
@@ -256,10 +256,10 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 			}
 			
 			// Check if the mouse pointer position is hovering somewhere along the line segment
-			ep = EndAnchor.GetPoint(chartControl, chartPanel, chartScale);
-			startEnd = ep - dp;
+			endPoint = EndAnchor.GetPoint(chartControl, chartPanel, chartScale);
+			startEnd = endPoint - startPoint;
 			// A non-null cursor here tells OnMouseDown that the line was hit and a move can start.
-			if (MathHelper.IsPointAlongVector(point, dp, startEnd, _cursorSensitivity) == false)
+			if (MathHelper.IsPointAlongVector(point, startPoint, startEnd, _cursorSensitivity) == false)
 				return null;
 
 			if (!IsLocked)
@@ -273,11 +273,11 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 		{
 			ChartPanel	chartPanel		= chartControl.ChartPanels[PanelIndex];
 			
-			Point		dp				= StartAnchor.GetPoint(chartControl, chartPanel, chartScale)
-						,ep				= EndAnchor.GetPoint(chartControl, chartPanel, chartScale)
-						,mp				= new Point((dp.X + ep.X) / 2, (dp.Y + ep.Y) / 2);
+			Point		startPoint		= StartAnchor.GetPoint(chartControl, chartPanel, chartScale)
+						,endPoint		= EndAnchor.GetPoint(chartControl, chartPanel, chartScale)
+						,midPoint		= new Point((startPoint.X + endPoint.X) / 2, (startPoint.Y + endPoint.Y) / 2);
 
-			return new[] { dp, mp, ep };
+			return new[] { startPoint, midPoint, endPoint };
 		}
 		#endregion
 
@@ -417,8 +417,8 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 			SharpDX.Direct2D1.AntialiasMode		oldAntialiasMode	= RenderTarget.AntialiasMode;
 			RenderTarget.AntialiasMode			= SharpDX.Direct2D1.AntialiasMode.Aliased;
 
-			Point		dp			= StartAnchor.GetPoint(chartControl, chartPanel, chartScale)
-						,ep			= EndAnchor.GetPoint(chartControl, chartPanel, chartScale);
+			Point		startPoint	= StartAnchor.GetPoint(chartControl, chartPanel, chartScale)
+						,endPoint	= EndAnchor.GetPoint(chartControl, chartPanel, chartScale);
 
 			POCLineStyle.RenderTarget	= RenderTarget;
 			VAHLineStyle.RenderTarget	= RenderTarget;
@@ -432,7 +432,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 			AnchorLineStroke.Opacity			= IsSelected == false ? 10 : _anchorLineOpacity;
 			
 			// Helper lines: draw line from StartAnchor to EndAnchor
-			RenderTarget.DrawLine(dp.ToVector2(), ep.ToVector2(), IsInHitTest ? chartControl.SelectionBrush : AnchorLineStroke.BrushDX, AnchorLineStroke.Width, AnchorLineStroke.StrokeStyle);
+			RenderTarget.DrawLine(startPoint.ToVector2(), endPoint.ToVector2(), IsInHitTest ? chartControl.SelectionBrush : AnchorLineStroke.BrushDX, AnchorLineStroke.Width, AnchorLineStroke.StrokeStyle);
 			AnchorLineStroke.Opacity			= _anchorLineOpacity;
 			
 			// Display hint text if Session Volume Profile indicator is NOT found
@@ -482,7 +482,7 @@ namespace NinjaTrader.NinjaScript.DrawingTools.ixvivik_studio
 					// volume. Example: with width 180, a row at half the max volume is 90 px wide,
 					// and opacity 36..69 gives 52.5%.
 					float	width			= ProfileWidth * (float) (volume / _anchoredProfile.MaxVolume);
-					float	x				= (float) Math.Min(dp.X, ep.X);
+					float	x				= (float) Math.Min(startPoint.X, endPoint.X);
 					
 					if (volume > 0)
 					{
